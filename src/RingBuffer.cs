@@ -91,8 +91,9 @@ namespace Communication
                     wptr += _len;
                 }
                 // Count is raised only after both copies succeed, so a reader checking
-                // GetDataCount never sees bytes that are not yet stored.
-                available += _len;
+                // GetDataCount never sees bytes that are not yet stored. It is raised atomically,
+                // because the reading thread lowers it at the same time.
+                System.Threading.Interlocked.Add(ref available, _len);
             }
             else
             {
@@ -154,7 +155,7 @@ namespace Communication
                     rptr += _len;
                 }
 
-                available -= _len;
+                System.Threading.Interlocked.Add(ref available, -_len);
                 rlen = _len;
             }
 

@@ -46,7 +46,7 @@ namespace Communication
 
         /// <summary>
         /// 512 KiB of slack between the reader and the decoder threads. The two threads share this
-        /// instance without a lock.
+        /// instance without a lock; it changes its count atomically.
         /// </summary>
         private RingBuffer _rB = new RingBuffer(512 * 1024);
         private Thread revThread;
@@ -92,7 +92,7 @@ namespace Communication
             {
                 if (_serialPort.IsOpen)
                 {
-                    _serialPort.Close();
+                    Close();
                 }
 
                 _serialPort.PortName = _serialInfo.PortName;
@@ -101,7 +101,7 @@ namespace Communication
                 _serialPort.StopBits = _serialInfo.StopBits;
                 _serialPort.Parity = _serialInfo.Parity;
 
-                // Threads are recreated on each Connect. Earlier threads are not stopped here.
+                // Threads are recreated on each Connect. Earlier threads were stopped by Close above.
                 revThread = new Thread(Readdata);
 
                 parseThread = new Thread(Polling2);
@@ -142,7 +142,7 @@ namespace Communication
                         byte[] _buf = new byte[len];
                         try
                         {
-                            _serialPort.Read(_buf, 0, len);
+                            len = _serialPort.Read(_buf, 0, len);
                             _rB.WriteBuffer(_buf, 0, len);
 
                         }
@@ -161,14 +161,17 @@ namespace Communication
         private void Polling2()
         {
             byte[] tempdata=new byte[6];
+            // Bytes already in tempdata, kept from a six-byte window that failed the check
+            int kept = 0;
             while (true)
             {
-                // Frames are consumed in fixed six-byte steps without resynchronising. After a
-                // lost or extra byte, every later chunk fails the header and tail check until the
-                // alignment happens to recover.
-                if (_rB.GetDataCount() >= 6)
+                // Every whole frame that is stored is decoded before the sleep. A window that fails
+                // the header and tail check moves on by one byte, so after a lost or extra byte
+                // the next frame is found again.
+                while (_rB.GetDataCount() >= 6 - kept)
                 {
-                    _rB.ReadBuffer(tempdata, 0, 6);
+                    _rB.ReadBuffer(tempdata, kept, 6 - kept);
+                    kept = 0;
 
                     if (tempdata[0] == 0xDA && tempdata[5] == 0xEE)
                     {
@@ -187,6 +190,11 @@ namespace Communication
                         frameRate++;
 
                     }
+                    else
+                    {
+                        Array.Copy(tempdata, 1, tempdata, 0, 5);
+                        kept = 5;
+                    }
                 }
                 Thread.Sleep(3);
 
@@ -198,8 +206,10 @@ namespace Communication
         {
             if (_serialPort.IsOpen)
             {
-                _serialPort.Close();
+                // The reader is stopped before the port closes under it.
                 revThread.Abort();
+                revThread.Join();
+                _serialPort.Close();
                 parseThread.Abort();
                 Timer.Stop();
 

@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.Linq;
+using System.Threading;
 using Communication;
 using Xunit;
 
@@ -48,6 +50,36 @@ namespace Communication.Tests
             Assert.Equal(0, buffer.GetDataCount());
             Assert.Equal(4, buffer.GetReserveCount());
             Assert.Equal(-1, buffer.ReadBuffer(new byte[1], 0, 1));
+        }
+
+        [Fact]
+        public void AWriterThreadAndAReaderThreadPassEveryByteInOrder()
+        {
+            // As in Rtu: one thread only writes, the other only reads, while the count changes.
+            RingBuffer buffer = new RingBuffer(16);
+            Stopwatch clock = Stopwatch.StartNew();
+            Thread writer = new Thread(() =>
+            {
+                for (int i = 0; i < 1000000 && clock.ElapsedMilliseconds < 20000; )
+                {
+                    if (buffer.GetReserveCount() > 0)
+                    {
+                        buffer.WriteByte((byte)i++);
+                    }
+                }
+            }) { IsBackground = true };
+            writer.Start();
+            byte[] read = new byte[1];
+            for (int i = 0; i < 1000000; i++)
+            {
+                while (buffer.GetDataCount() == 0)
+                {
+                    Assert.True(clock.ElapsedMilliseconds < 20000);
+                }
+                buffer.ReadBuffer(read, 0, 1);
+                Assert.Equal((byte)i, read[0]);
+            }
+            writer.Join();
         }
     }
 }

@@ -50,12 +50,47 @@ namespace Communication.Tests
             Assert.True(rtu.Connect());
             try
             {
-                Send(0xDA, 0x00, 0x01, 0x00, 0x00, 0xEE,
+                // A stray byte follows the first frame.
+                Send(0xDA, 0x00, 0x01, 0x00, 0x00, 0xEE, 0x00,
                      0x00, 0x00, 0x01, 0x00, 0x00, 0xEE,
                      0xDA, 0x00, 0x01, 0x00, 0x00, 0x00,
                      0xDA, 0xFF, 0xFE, 0xC0, 0x01, 0xEE);
                 AssertReceived(65536 / 65535.0, 0xDA, 0x00, 0x01, 0x00, 0x00, 0xEE);
                 AssertReceived(-81919 / 65535.0, 0xDA, 0xFF, 0xFE, 0xC0, 0x01, 0xEE);
+            }
+            finally
+            {
+                rtu.Close();
+            }
+        }
+
+        [Fact]
+        public void ABurstOfFramesIsDecodedAtOnce()
+        {
+            Assert.True(rtu.Connect());
+            try
+            {
+                // A second of frames at 115200 baud, written at once.
+                Stopwatch clock = Stopwatch.StartNew();
+                SendFramesAndReceiveThemInOrder(1920);
+                Assert.True(clock.ElapsedMilliseconds < 2000);
+            }
+            finally
+            {
+                rtu.Close();
+            }
+        }
+
+        [Fact]
+        public void ConnectingAgainLeavesOneReaderAndOneDecoder()
+        {
+            Assert.True(rtu.Connect());
+            Assert.True(rtu.Connect());
+            try
+            {
+                // Ten seconds of frames: a second reader or decoder would take some out of turn.
+                SendFramesAndReceiveThemInOrder(19200);
+                Assert.False(received.TryTake(out _, 300));
             }
             finally
             {
@@ -135,9 +170,34 @@ namespace Communication.Tests
             Assert.Equal(frame, next.Item2);
         }
 
+        static void SendFramesAndReceiveThemInOrder(int count)
+        {
+            byte[] frames = new byte[count * 6];
+            for (int i = 0; i < frames.Length; i += 6)
+            {
+                frames[i] = 0xDA;
+                frames[i + 4] = (byte)(i / 6);
+                frames[i + 5] = 0xEE;
+            }
+            Send(frames);
+            for (int i = 0; i < count; i++)
+            {
+                Assert.True(received.TryTake(out Tuple<double, byte[]> next, 5000));
+                Assert.Equal((byte)i, next.Item2[4]);
+            }
+        }
+
         static void Send(params byte[] bytes)
         {
-            Assert.Equal(bytes.Length, (int)write(master, bytes, (IntPtr)bytes.Length));
+            // A long write can stop short when a signal comes; the rest is written again.
+            for (int sent = 0; sent < bytes.Length; )
+            {
+                byte[] rest = new byte[bytes.Length - sent];
+                Array.Copy(bytes, sent, rest, 0, rest.Length);
+                int written = (int)write(master, rest, (IntPtr)rest.Length);
+                Assert.True(written > 0);
+                sent += written;
+            }
         }
 
         static string OpenSlave()
