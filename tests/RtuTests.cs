@@ -192,9 +192,7 @@ namespace Communication.Tests
             // A long write can stop short when a signal comes; the rest is written again.
             for (int sent = 0; sent < bytes.Length; )
             {
-                byte[] rest = new byte[bytes.Length - sent];
-                Array.Copy(bytes, sent, rest, 0, rest.Length);
-                int written = (int)write(master, rest, (IntPtr)rest.Length);
+                int written = (int)write(master, ref bytes[sent], (IntPtr)(bytes.Length - sent));
                 Assert.True(written > 0);
                 sent += written;
             }
@@ -229,6 +227,6 @@ namespace Communication.Tests
         [DllImport("libc")] static extern int grantpt(int fd);
         [DllImport("libc")] static extern int unlockpt(int fd);
         [DllImport("libc")] static extern IntPtr ptsname(int fd);
-        [DllImport("libc")] static extern IntPtr write(int fd, byte[] buffer, IntPtr count);
+        [DllImport("libc")] static extern IntPtr write(int fd, ref byte buffer, IntPtr count);
     }
 }
