@@ -104,7 +104,7 @@ namespace Communication
                 // Threads are recreated on each Connect. Earlier threads were stopped by Close above.
                 revThread = new Thread(Readdata);
 
-                parseThread = new Thread(Polling2);
+                parseThread = new Thread(ParseFrames);
                 _serialPort.Open();
 
                 revThread.IsBackground = true;
@@ -158,7 +158,7 @@ namespace Communication
 
         }
 
-        private void Polling2()
+        private void ParseFrames()
         {
             byte[] tempdata=new byte[6];
             // Bytes already in tempdata, kept from a six-byte window that failed the check
